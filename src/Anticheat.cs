@@ -1,5 +1,3 @@
-using AmongUs.Data;
-using AmongUs.GameOptions;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;

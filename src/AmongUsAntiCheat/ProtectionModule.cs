@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using BepInEx.Logging;
-using BepInEx.Core.Logging.Interpolation;
 using Hazel;
 using UnityEngine;
 using InnerNet;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using BepInEx.Logging;
 using Hazel;
-using Il2CppInterop.Runtime;
 
 namespace AntiCheatPlugin
 {
