@@ -55,6 +55,7 @@ namespace AntiCheatPlugin
         public static readonly HashSet<string> BannedNames = new HashSet<string>();
         public static readonly object BanLock = new object();
         private static ManualLogSource Logger;
+        private static readonly SemaphoreSlim LogFileGate = new SemaphoreSlim(1, 1);
 
         public class ClientStats
         {
@@ -694,6 +695,7 @@ namespace AntiCheatPlugin
             try
             {
                 Logger?.LogInfo(line);
+                await LogFileGate.WaitAsync().ConfigureAwait(false);
                 try
                 {
                     string dir = Path.GetDirectoryName(LogFilePath);
@@ -710,6 +712,7 @@ namespace AntiCheatPlugin
                     await File.AppendAllTextAsync(LogFilePath, line + Environment.NewLine).ConfigureAwait(false);
                 }
                 catch (Exception ex) { Logger?.LogError($"WriteLogAsync file error: {ex}"); }
+                finally { LogFileGate.Release(); }
             }
             catch (Exception ex) { Logger?.LogError($"WriteLog failed: {ex}"); }
         }
