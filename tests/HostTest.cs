@@ -42,6 +42,7 @@ namespace AntiCheatPlugin.Tests
             PlayerControl.LocalPlayer = Host;
             ProtectionModule.Clients.Clear();
             if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true);
+            if (File.Exists(LogFile)) File.Delete(LogFile);
         }
 
         protected static PlayerControl AddPlayer(byte id, string name, string friendCode, float x)
@@ -61,15 +62,17 @@ namespace AntiCheatPlugin.Tests
             new AntiCheatPlugin().Load();
         }
 
-        protected static void WriteConfigFile(string name, params string[] lines)
+        protected static void WriteConfigFile(string name, string text)
         {
             Directory.CreateDirectory(ConfigDir);
-            File.WriteAllLines(Path.Combine(ConfigDir, name), lines);
+            File.WriteAllText(Path.Combine(ConfigDir, name), text);
         }
 
         protected static string ConfigFile(string name) => File.ReadAllText(Path.Combine(ConfigDir, name));
 
         protected static bool Kicked(PlayerControl player) => AmongUsClient.Instance.FindClientById(player.PlayerId) == null;
+
+        protected static MessageReader NoData() => new MessageReader(new byte[0]);
 
         protected static MessageReader SetName(string name)
         {
