@@ -19,6 +19,7 @@ namespace AntiCheatPlugin.Tests
         [Fact]
         public void AnRpcFloodIsDroppedAndKicked()
         {
+            AmongUsClient.Instance.FindClientById(1).PlayerName = "AmongUsUnlocker"; // a display name, not a mod
             Load();
             for (int i = 1; i <= 6; i++) Crew.HandleRpc(6, SetName("Crew" + i));
 
@@ -67,18 +68,20 @@ namespace AntiCheatPlugin.Tests
         }
 
         [Fact]
-        public void SilentClientsAreKickedAndLongGoneOnesDropped()
+        public void SilentClientsAreKickedOnceAndLongGoneOnesDropped()
         {
+            WriteConfigFile("WhitelistedPlayers.txt", "impostor#3000");
             Load();
             foreach (var player in new[] { Host, Crew, Impostor }) player.HandleRpc(0, NoData());
             long now = ProtectionModule.CurrentMs();
             ProtectionModule.Clients[1].LastSeenMs = now - 31_000;
             ProtectionModule.Clients[2].LastSeenMs = now - 61_000;
 
-            Hud.Update();
+            for (int frame = 0; frame < 3; frame++) Hud.Update();
 
-            Assert.Equal((false, true, true), (Kicked(Host), Kicked(Crew), Kicked(Impostor)));
-            Assert.Equal(new[] { 0, 1 }, new[] { 0, 1, 2 }.Where(ProtectionModule.Clients.ContainsKey));
+            Assert.Equal((false, true, false), (Kicked(Host), Kicked(Crew), Kicked(Impostor)));
+            Assert.Empty(ProtectionModule.BannedPlayers);
+            Assert.Equal(new[] { 0 }, new[] { 0, 1, 2 }.Where(ProtectionModule.Clients.ContainsKey));
         }
 
         [Fact]

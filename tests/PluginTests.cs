@@ -58,8 +58,8 @@ namespace AntiCheatPlugin.Tests
             finally { Console.SetOut(stdout); }
 
             Assert.Contains("[Info   :AmongUsAntiCheat] ", console.ToString());
-            Assert.Contains("Violation client=1 FriendCode=crewmate#2000 IP=unknown Mod=Crew reason=Invalid name chars count=1", console.ToString());
-            AssertLogged("Violation client=1 FriendCode=crewmate#2000 IP=unknown Mod=Crew reason=Invalid name chars count=1");
+            Assert.Contains("Violation client=1 FriendCode=crewmate#2000 IP=unknown Mod=none reason=Invalid name chars count=1", console.ToString());
+            AssertLogged("Violation client=1 FriendCode=crewmate#2000 IP=unknown Mod=none reason=Invalid name chars count=1");
             AssertLogged("Kicked client 1 FriendCode=crewmate#2000");
         }
 

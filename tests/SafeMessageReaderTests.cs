@@ -8,9 +8,9 @@ namespace AntiCheatPlugin.Tests
     {
         private static SafeMessageReader Reader(params byte[] bytes) => new SafeMessageReader(new MessageReader(bytes), 1);
 
-        // A nested message as SafeMessageReader reads it: a packed length, then Hazel's 2-byte length and tag.
+        // A nested message as Hazel writes it: a 2-byte length and a tag, then the payload.
         private static byte[] Nest(params byte[] payload) =>
-            new byte[] { (byte)(payload.Length + 3), (byte)payload.Length, 0, 5 }.Concat(payload).ToArray();
+            new byte[] { (byte)payload.Length, 0, 5 }.Concat(payload).ToArray();
 
         [Fact]
         public void AWellFormedMessageIsReadInFull()
@@ -49,7 +49,7 @@ namespace AntiCheatPlugin.Tests
                 case "invalid UTF-8": read = (reader = Reader(2, 0xC3, 0x28)).TryReadString(out _); break;
                 case "control chars": read = (reader = Reader(2, (byte)'a', 7)).TryReadString(out _); break;
                 case "packed int over 32 bits": read = (reader = Reader(0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x01)).TryReadPackedInt32(out _); break;
-                case "nested length past the end": read = (reader = Reader(4, 0xFF, 0, 5, 9)).TryReadMessage(out _); break;
+                case "nested length past the end": read = (reader = Reader(2, 0, 5, 9)).TryReadMessage(out _); break;
                 case "nesting deeper than 3":
                     reader = Reader(Nest(Nest(Nest(Nest(9)))));
                     for (int depth = 0; depth < 3; depth++) Assert.True(reader.TryReadMessage(out reader));

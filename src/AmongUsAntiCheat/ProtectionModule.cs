@@ -507,6 +507,7 @@ namespace AntiCheatPlugin
                         WriteLogAsync($"{Timestamp()} Heartbeat timeout client={id} FriendCode={stats.FriendCode} IP={stats.IpAddress}");
                         RegisterViolation(id, "Heartbeat timeout");
                         TryBanOrKick(id, "Heartbeat timeout");
+                        Clients.TryRemove(id, out _);
                     }
                 }
                 CleanupDisconnectedClients();
@@ -679,7 +680,6 @@ namespace AntiCheatPlugin
                 if (cd != null)
                 {
                     try { if (!string.IsNullOrEmpty(cd.ProductUserId)) return cd.ProductUserId; } catch { }
-                    try { if (!string.IsNullOrEmpty(cd.PlayerName)) return cd.PlayerName; } catch { }
                 }
                 return "none";
             }

@@ -219,14 +219,16 @@ namespace AntiCheatPlugin
                     return false;
                 }
 
-                // Read nested message length (may be stored packed)
-                if (!TryReadPackedInt32(out int msgLength))
+                // Read nested message length (Hazel: 2-byte length, then tag), then step back for ReadMessage
+                if (!TryReadByte(out byte lengthLow) || !TryReadByte(out byte lengthHigh))
                 {
                     LogViolation("TryReadMessage", "Failed to read nested message length");
                     return false;
                 }
+                int msgLength = lengthLow | (lengthHigh << 8);
+                _reader.Position -= 2;
 
-                if (msgLength < 0 || msgLength > (_reader.Length - _reader.Position))
+                if (msgLength < 0 || msgLength + 3 > (_reader.Length - _reader.Position))
                 {
                     LogViolation("TryReadMessage", $"Invalid nested message length: {msgLength}");
                     _isCorrupted = true;
