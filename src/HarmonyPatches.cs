@@ -18,7 +18,7 @@ namespace AntiCheatPlugin
             if (!AmongUsClient.Instance.AmHost) return true; // allow since not host
 
             // Sender identity is not known here; a sentinel id is used
-            int clientId = -2147483647;
+            int clientId = ProtectionModule.UnknownClientId;
 
             return ProtectionModule.ValidateMessage(clientId, reader);
         }
