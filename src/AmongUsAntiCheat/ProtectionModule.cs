@@ -142,7 +142,7 @@ namespace AntiCheatPlugin
                 LoadWhiteListFromFile();
                 LoadBannedNamesFromFile();
             }
-            var removed = Clients.TryRemove(UnknownClientId, out _);
+            Clients.TryRemove(UnknownClientId, out _);
             WriteLogAsync(Timestamp() + " ProtectionModule initialized.");
         }
 
@@ -502,7 +502,7 @@ namespace AntiCheatPlugin
                     var stats = kv.Value;
                     if (IsWhitelisted(stats.FriendCode) || IsNeutralMod(stats.ModName)) continue;
 
-                    if (now - stats.LastSeenMs > (long)HeartbeatTimeout.TotalMilliseconds)
+                    if (now - stats.LastSeenMs > HeartbeatTimeout.TotalMilliseconds)
                     {
                         WriteLogAsync($"{Timestamp()} Heartbeat timeout client={id} FriendCode={stats.FriendCode} IP={stats.IpAddress}");
                         RegisterViolation(id, "Heartbeat timeout");

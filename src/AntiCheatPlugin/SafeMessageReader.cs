@@ -354,7 +354,7 @@ namespace AntiCheatPlugin
         {
             try
             {
-                string s = new UTF8Encoding(false, true).GetString(bytes);
+                new UTF8Encoding(false, true).GetString(bytes);
                 return true;
             }
             catch
