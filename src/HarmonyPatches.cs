@@ -3,6 +3,7 @@ using HarmonyLib;
 using InnerNet;
 using Hazel;
 using System;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 
@@ -212,7 +213,7 @@ namespace AntiCheatPlugin
                         }
                         break;
                     case "list":
-                        ProtectionModule.WriteLog($"{ProtectionModule.Timestamp()} Banned players: " + string.Join(", ", System.Linq.Enumerable.Take<string>(ProtectionModule.BannedPlayers, 50)));
+                        ProtectionModule.WriteLog($"{ProtectionModule.Timestamp()} Banned players: " + string.Join(", ", ProtectionModule.BannedPlayers.Take(50)));
                         break;
                     case "whitelist":
                         if (parts.Length >= 4)
@@ -227,7 +228,7 @@ namespace AntiCheatPlugin
                         }
                         else if (parts.Length >= 3 && parts[2].ToLowerInvariant() == "list")
                         {
-                            ProtectionModule.WriteLog($"{ProtectionModule.Timestamp()} Whitelisted players: " + string.Join(", ", System.Linq.Enumerable.Take<string>(ProtectionModule.WhitelistedPlayers, 50)));
+                            ProtectionModule.WriteLog($"{ProtectionModule.Timestamp()} Whitelisted players: " + string.Join(", ", ProtectionModule.WhitelistedPlayers.Take(50)));
                         }
                         break;
                     case "save":
