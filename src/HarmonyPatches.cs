@@ -64,8 +64,8 @@ namespace AntiCheatPlugin
                             var data = dataProp.GetValue(__instance);
                             if (data != null)
                             {
-                                var nameField = data.GetType().GetProperty("PlayerName");
-                                if (nameField != null) name = nameField.GetValue(data) as string;
+                                var nameProp = data.GetType().GetProperty("PlayerName");
+                                if (nameProp != null) name = nameProp.GetValue(data) as string;
                             }
                         }
                     }
